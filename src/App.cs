@@ -39,7 +39,7 @@ namespace Cunpianxia
         /// Machine-bound id: the first 20 hex characters of the SHA-256 of the machine name joined
         /// to the current user's SID. A pass verifies only when its first segment equals this.
         /// </summary>
-        static readonly string device = Hash(Encoding.UTF8.GetBytes(Environment.MachineName + ":" + System.Security.Principal.WindowsIdentity.GetCurrent().User.Value)).Substring(0, 20);
+        static readonly string device = Hash(Encoding.UTF8.GetBytes(Environment.MachineName + ":" + (Environment.OSVersion.Platform == PlatformID.Win32NT ? System.Security.Principal.WindowsIdentity.GetCurrent().User.Value : Environment.UserName))).Substring(0, 20);
         /// <summary>
         /// The three arrays are parallel by index: component i is fetched from urls[i], must hash
         /// to hashes[i] and yields the executables in files[i]. Index 0 is a bare executable; the
