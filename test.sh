@@ -4,9 +4,9 @@
 cd "$(dirname "$0")"
 dotnet build tests -c Release -nologo -v q || { echo "0 passed, 1 failed"; exit 1; }
 mcs -out:tests/bin/Release/net48/members.exe stubs/members.cs || { echo "0 passed, 1 failed"; exit 1; }
-export XDG_DATA_HOME=$(mktemp -d)
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-xvfb-run -a -s "-screen 0 1024x768x24" mono "$runner" tests/bin/Release/net48/Cunpianxia.Tests.dll -parallel none | tee /tmp/cpx-tests.$$
+export XDG_DATA_HOME=$(mktemp -d) PATH="$PWD/stubs:$PATH"
+runner=$(dotnet nuget locals global-packages -l | sed "s/^[^/]*//")/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+xvfb-run -a -s "-screen 0 1024x768x24" mono "$runner" tests/bin/Release/net48/Cunpianxia.Tests.dll -parallel none -noappdomain | tee /tmp/cpx-tests.$$
 rc=${PIPESTATUS[0]}
 line=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' /tmp/cpx-tests.$$ | tail -1)
 rm -rf "$XDG_DATA_HOME" /tmp/cpx-tests.$$

@@ -48,6 +48,10 @@ namespace Cunpianxia
         static readonly string[] urls = { "https://github.com/yt-dlp/yt-dlp/releases/download/2026.12.12/yt-dlp.exe", "https://github.com/denoland/deno/releases/download/v2.9.9/deno-x86_64-pc-windows-msvc.zip", "https://www.gyan.dev/ffmpeg/builds/packages/ffmpeg-9.1-essentials_build.zip" };
         static readonly string[] hashes = { "4ECF269CF8D492DF9A1E5C8B52658A2B531BB18CB7739045229707FA3D8C76B6", "EFDEB5D780FABA02B4AF2DDDAAAE6B360C188F97F0E43774DF56E0240B7AEADE", "B9BBBB3ACECE000CBEEC994F856649354E52C773807841E78908374B24D658FD" };
         static readonly string[][] files = { new[] { "yt-dlp.exe" }, new[] { "deno.exe" }, new[] { "ffmpeg.exe", "ffprobe.exe" } };
+        /// <summary>
+        /// Base address of the members service, from the appSettings key MembersUrl in App.config.
+        /// </summary>
+        static readonly string members = System.Configuration.ConfigurationManager.AppSettings["MembersUrl"] ?? "https://members.example/";
 
         /// <summary>
         /// Uppercase hex with no separators, e.g. bytes 0x0A, 0xFF give 0AFF, the same case as the
@@ -356,7 +360,7 @@ namespace Cunpianxia
                 {
                     string body = "token=" + Uri.EscapeDataString(token);
                     if (op == "send" || op == "login") body += "&email=" + Uri.EscapeDataString(email.Text.Trim()) + "&pin=" + Uri.EscapeDataString(pin.Text.Trim());
-                    string response = await c.UploadStringTaskAsync(new Uri("https://members.example/api/" + op), body);
+                    string response = await c.UploadStringTaskAsync(new Uri(members + "api/" + op), body);
                     if (response.StartsWith("<")) throw new Exception("请稍后再试，会员服务尚未上线");
                     return response;
                 }
@@ -421,7 +425,7 @@ namespace Cunpianxia
             pin = Add(new TextBox { MaxLength = 6 }, 358, 556, 74, 30, "");
             login = Add(new Button(), 438, 551, 105, 36, "登录 / 注册");
             Add(new Button(), 549, 551, 83, 36, "刷新").Click += (s, e) => Do(async () => { if (token == "") throw new Exception("请先登录"); await Sync(); });
-            Add(new Button(), 638, 551, 83, 36, "会员中心").Click += (s, e) => Process.Start("https://members.example/account");
+            Add(new Button(), 638, 551, 83, 36, "会员中心").Click += (s, e) => Process.Start(members + "account");
             send.Click += (s, e) => Do(async () => { MessageBox.Show(await Api("send")); pin.Focus(); });
             login.Click += (s, e) => Do(async () => {
                 // ResetUser runs even if the logout request fails, so local state is cleared

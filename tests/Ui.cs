@@ -14,12 +14,17 @@ using Xunit;
 
 static class Ui
 {
+    static readonly Control host = Host();
     public static readonly Type App = Type.GetType("Cunpianxia.App, Cunpianxia", true);
     const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
     public static readonly string Dir = (string)Get(null, "dir");
-    public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
-    /// <summary>The members address that tests/App.config gives the program.</summary>
+    public static readonly string Stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Ui).Assembly.Location), "../../../../stubs"));
+    /// <summary>
+    /// The members address the tests give the program in place of its MembersUrl setting: the
+    /// runner keeps the tests in its own domain, so the tests' config file is not read.
+    /// </summary>
     public const string Members = "http://localhost:18765/";
+    static Ui() => App.GetField("members", All).SetValue(null, Members);
 
     public static object Get(object o, string name) => App.GetField(name, All).GetValue(o);
     public static object Call(object o, string name, params object[] a)
@@ -29,22 +34,33 @@ static class Ui
     }
     public static Form New() => (Form)Activator.CreateInstance(App, true);
 
-    /// <summary>Runs a new form on its own STA thread and returns it once it has been shown.</summary>
+    /// <summary>
+    /// Shows a new form on the one UI thread that all tests share: Mono posts every await's
+    /// continuation to the thread that first made a WindowsFormsSynchronizationContext.
+    /// </summary>
     public static Form Open()
     {
-        Form f = null;
         var shown = new ManualResetEventSlim();
-        var t = new Thread(() => { f = New(); f.Shown += (s, e) => shown.Set(); Application.Run(f); }) { IsBackground = true };
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
+        Form f = (Form)host.Invoke(new Func<Form>(() => { Form x = New(); x.Shown += (s, e) => shown.Set(); x.Show(); return x; }));
         Assert.True(shown.Wait(30000), "the form was not shown");
         return f;
+    }
+    static Control Host()
+    {
+        Control c = null;
+        var ready = new ManualResetEventSlim();
+        var t = new Thread(() => { new WindowsFormsSynchronizationContext(); c = new Control(); c.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        ready.Wait();
+        return c;
     }
     public static T On<T>(Form f, Func<T> a) => (T)f.Invoke(a);
     public static void On(Form f, Action a) => f.Invoke(a);
     public static string Text(Form f, string field) => On(f, () => ((Control)Get(f, field)).Text);
     public static void Set(Form f, string field, string text) => On(f, () => { ((Control)Get(f, field)).Text = text; });
-    public static void Click(Form f, string button) => On(f, () => f.Controls.OfType<Button>().First(b => b.Text == button).PerformClick());
+    /// <summary>Posts the click, so that a message box it opens doesn't block the test.</summary>
+    public static void Click(Form f, string button) => f.BeginInvoke(new Action(() => f.Controls.OfType<Button>().First(b => b.Text == button).PerformClick()));
     public static void Close(Form f) { if (!f.IsDisposed) On(f, () => f.Close()); }
 
     /// <summary>Waits until the field's text contains part, and returns that text.</summary>
