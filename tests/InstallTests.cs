@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Xunit;
 
 public class InstallTests : IDisposable
@@ -20,7 +19,7 @@ public class InstallTests : IDisposable
         foreach (string f in new[] { "deno.exe", "ffmpeg.exe", "ffprobe.exe" }) File.WriteAllText(Path.Combine(Ui.Dir, f), "");
         File.Delete(part); File.Delete(exe);
         urls[0] = prefix + "yt-dlp.exe";
-        using (SHA256 h = SHA256.Create()) hashes[0] = BitConverter.ToString(h.ComputeHash(data)).Replace("-", "");
+        hashes[0] = (string)Ui.Call(null, "Hash", data);
     }
     public void Dispose()
     {
