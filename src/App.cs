@@ -172,7 +172,7 @@ namespace Cunpianxia
             {
                 Check();
                 if (files[i].All(f => File.Exists(Bin(f)))) continue;
-                Say("准备组件 " + (i + 1) + "/3：" + files[i][0]);
+                Say("准备组件 " + (i + 1) + "/" + files.Length + "：" + files[i][0]);
                 // Expected byte length per component, used both to judge completeness and as the
                 // divisor for progress percentages.
                 long size = new[] { 23676803, 44360302, 119467219 }[i];
