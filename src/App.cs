@@ -315,8 +315,8 @@ namespace Cunpianxia
                                 // Only .srt files containing [id] count. Chinese (lang 1 or 3)
                                 // needs one containing .zh, and English (lang 2 or 3) one
                                 // containing .en., e.g. lang 3 with only an .en.srt fails.
-                                string[] files = Directory.GetFiles(folder, "*.srt").Where(f => f.Contains("[" + id + "]")).ToArray();
-                                if (!((lang == 2 || files.Any(f => f.Contains(".zh"))) && (lang == 1 || files.Any(f => f.Contains(".en.")))))
+                                string[] subtitles = Directory.GetFiles(folder, "*.srt").Where(f => f.Contains("[" + id + "]")).ToArray();
+                                if (!((lang == 2 || subtitles.Any(f => f.Contains(".zh"))) && (lang == 1 || subtitles.Any(f => f.Contains(".en.")))))
                                 { Say("未找到部分所选字幕，请检查目录。"); continue; }
                             }
                             ok++;
