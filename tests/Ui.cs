@@ -59,8 +59,17 @@ static class Ui
     public static void On(Form f, Action a) => f.Invoke(a);
     public static string Text(Form f, string field) => On(f, () => ((Control)Get(f, field)).Text);
     public static void Set(Form f, string field, string text) => On(f, () => { ((Control)Get(f, field)).Text = text; });
-    /// <summary>Posts the click, so that a message box it opens doesn't block the test.</summary>
-    public static void Click(Form f, string button) => f.BeginInvoke(new Action(() => f.Controls.OfType<Button>().First(b => b.Text == button).PerformClick()));
+    /// <summary>
+    /// Waits until the button is enabled, as an action that ended in a message box enables it
+    /// again only after the box has closed, then posts the click, so that a message box it opens
+    /// doesn't block the test.
+    /// </summary>
+    public static void Click(Form f, string button)
+    {
+        Func<Button> b = () => f.Controls.OfType<Button>().First(x => x.Text == button);
+        for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end && !On(f, () => b().Enabled); Thread.Sleep(100)) { }
+        f.BeginInvoke(new Action(() => b().PerformClick()));
+    }
     public static void Close(Form f) { if (!f.IsDisposed) On(f, () => f.Close()); }
 
     /// <summary>Waits until the field's text contains part, and returns that text.</summary>
